@@ -110,7 +110,7 @@ static class Program {
         System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
         // WScript.Shell is reached through COM late binding, so a misspelled member fails only at
         // run time.
-        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
+        dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic shortcut = shell.CreateShortcut(path);
         shortcut.TargetPath = target;
         shortcut.WorkingDirectory = System.IO.Path.GetDirectoryName(target);
